@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Chat_GPT_Browser
+{
+    public partial class App : Application
+    {
+    }
+}
