@@ -430,9 +430,9 @@ CoreWebView2Environment env =
         /// <summary>
         /// Order matters: moving to about:blank first lets the page drop its memory, the 1.2 s wait
         /// gives it time to unload, and only then are cache storage and this process trimmed before
-        /// the last chat address is reloaded.
+        /// the last chat address is reloaded. Returns false when a step failed.
         /// </summary>
-        private async Task SoftResetWebView()
+        private async Task<bool> SoftResetWebView()
         {
             try
             {
@@ -463,16 +463,19 @@ CoreWebView2Environment env =
                 webView.CoreWebView2.Navigate(lastChatUrl);
 
                 TxtStatus.Text = "ChatGPT wurde neu gestartet";
+                return true;
             }
             catch
             {
                 TxtStatus.Text = "Reset fehlgeschlagen";
+                return false;
             }
         }
 
         /// <summary>
         /// Cancels every top-level navigation whose host is not one of the listed domains or a
-        /// subdomain of them. A URI that fails to parse is also cancelled.
+        /// subdomain of them, except the blank page of the soft reset. A URI that fails to parse is
+        /// also cancelled.
         /// </summary>
         private void CoreWebView2_NavigationStarting(
             object? sender,
@@ -484,6 +487,7 @@ CoreWebView2Environment env =
                 string host = uri.Host.ToLowerInvariant();
 
                 bool allowed =
+                    e.Uri == "about:blank" ||
                     IsHostOrSubdomain(host, "chatgpt.com") ||
                     IsHostOrSubdomain(host, "openai.com") ||
                     IsHostOrSubdomain(host, "auth0.com") ||
@@ -664,8 +668,8 @@ CoreWebView2Environment env =
         private async void BtnHardReset_Click(object sender, RoutedEventArgs e)
         {
             TxtStatus.Text = "WebView Reset läuft...";
-            await SoftResetWebView();
-            TxtStatus.Text = "WebView zurückgesetzt";
+            if (await SoftResetWebView())
+                TxtStatus.Text = "WebView zurückgesetzt";
         }
 
         /// <summary>
